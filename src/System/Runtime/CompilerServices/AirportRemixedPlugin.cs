@@ -165,7 +165,9 @@ namespace telvedex.Airport_Remixed
 
         private void ToggleMirrorCam()
         {
-            GameObject mirrorCam = GameObject.Find("Map/Mirror (1)/Mirror Cam");
+            // The loader's lookup also finds the camera while it is off, so a second press
+            // restarts the timer.
+            GameObject mirrorCam = AirportLayoutLoader.FindSceneObject("Map/Mirror (1)/Mirror Cam");
             if (mirrorCam == null)
             {
                 Logger.LogWarning("Mirror Cam not found at path: Map/Mirror (1)/Mirror Cam");
@@ -180,7 +182,7 @@ namespace telvedex.Airport_Remixed
 
         private void RestoreMirrorCam()
         {
-            GameObject mirrorCam = GameObject.Find("Map/Mirror (1)/Mirror Cam");
+            GameObject mirrorCam = AirportLayoutLoader.FindSceneObject("Map/Mirror (1)/Mirror Cam");
             // If the camera is gone, mirrorCamToggled stays true and the restore is retried every
             // frame.
             if (mirrorCam == null)
