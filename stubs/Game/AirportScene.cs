@@ -66,7 +66,7 @@ public static class AirportScene
         P("Map/Signboard", 0f, 3f, 14f, "Cube", "Sign_Red", ' ', S(2f, 1f, 0.1f)),
         P("Map/Fan", -6f, 4f, 6f, "Cube", "Tiles_Floor", ' ', S(1f, 0.1f, 1f)),
         P("Map/Sign Post", 4f, 1f, 8f, "Cube", "Tiles_Floor"),
-        P("Map/Sign Post/Plate", 0f, 0.8f, 0f, "Cube", "Sign_Red", ' ', S(1.5f, 0.5f, 0.1f)),
+        P("Map/Sign Post/Plate", 0f, 0.8f, 0f, "Cube", "Glass_Clear", ' ', S(1.5f, 0.5f, 0.1f)),
         P("Map/Sign Post/Bolt", 0f, 0.8f, 0.1f, "Cube", null, ' ', S(0.1f, 0.1f, 0.1f)),
     };
 
