@@ -135,7 +135,6 @@ namespace telvedex.Airport_Remixed
         /// </summary>
         internal static IEnumerator WaitAndHang()
         {
-            LocalSimViewIds.Clear();
             FlushDeferred();
             for (int attempt = 0; attempt < 12; attempt++)
             {
@@ -211,8 +210,8 @@ namespace telvedex.Airport_Remixed
         }
 
         /// <summary>
-        /// Views are keyed by Unity instance ID, which only holds for the objects of the current
-        /// session; WaitAndHang clears the set before hanging again.
+        /// Views are keyed by Unity instance ID, which is never reused within a run, so views of
+        /// ropes from an earlier load never match a new view.
         /// </summary>
         internal static bool IsLocalSimView(PhotonView view)
         {
