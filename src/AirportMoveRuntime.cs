@@ -624,6 +624,8 @@ namespace telvedex.Airport_Remixed
         {
             if (go == null) return;
             int id = go.GetInstanceID();
+            // A pose committed by an earlier group in this pass is kept; each pass clears first.
+            if (LoopPos.ContainsKey(id)) return;
             Vector3 rp;
             Quaternion rr;
             // The rest pose captured for the object is preferred over its live transform, so
