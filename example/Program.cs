@@ -89,7 +89,10 @@ internal static class Program
                 float x, y, z;
                 if (parts.Length == 3 && TryFloat(parts[0], out x) && TryFloat(parts[1], out y) && TryFloat(parts[2], out z))
                 {
-                    GameHost.Walk(new Vector3(x, y, z));
+                    if (!GameHost.Walk(new Vector3(x, y, z)))
+                    {
+                        Console.WriteLine("The player can't walk now.");
+                    }
                     Step(1);
                     return;
                 }
