@@ -111,12 +111,11 @@ public class Rope : MonoBehaviourPun, IInRoomCallbacks, IPunOwnershipCallbacks
     }
 }
 
-public class RopeSegment : MonoBehaviour, IInteractible
+public class RopeSegment : GameInteractible
 {
     public Rope rope;
     public bool tied;
     public Vector3 tiePoint;
-    public bool hovered;
 
     public void Tie(Vector3 point)
     {
@@ -126,14 +125,14 @@ public class RopeSegment : MonoBehaviour, IInteractible
 
     // Only the client that owns the rope's view may climb it.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool IsInteractible(Character interactor)
+    public override bool IsInteractible(Character interactor)
     {
         PhotonView view = rope != null ? rope.photonView : null;
         return view != null && view.IsMine && rope.isClimbable && interactor != null && !interactor.OutOfStamina();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Interact(Character interactor)
+    public override void Interact(Character interactor)
     {
         PhotonView view = rope != null ? rope.photonView : null;
         if (view == null || !view.IsMine || interactor == null || interactor.refs.ropeHandling == null)
@@ -141,32 +140,12 @@ public class RopeSegment : MonoBehaviour, IInteractible
         interactor.refs.ropeHandling.GrabRopeRpc(view, rope.simulationSegments.IndexOf(transform));
     }
 
-    public void HoverEnter()
-    {
-        hovered = true;
-    }
-
-    public void HoverExit()
-    {
-        hovered = false;
-    }
-
-    public Vector3 Center()
-    {
-        return transform.position;
-    }
-
-    public Transform GetTransform()
-    {
-        return transform;
-    }
-
-    public string GetInteractionText()
+    public override string GetInteractionText()
     {
         return "Grab";
     }
 
-    public string GetName()
+    public override string GetName()
     {
         return "Rope";
     }
