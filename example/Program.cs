@@ -4,6 +4,7 @@ using System.Globalization;
 using BepInEx.Bootstrap;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using telvedex.Airport_Remixed;
 
@@ -64,6 +65,8 @@ internal static class Program
                     keys.Add(key);
                 }
                 EngineHost.Press(keys.ToArray());
+                Step(1);
+                // A player lets the keys go between two presses, so the next press is a key-down.
                 Step(1);
                 return;
             case "use":
@@ -144,7 +147,8 @@ internal static class Program
             TMP_Text text = button.GetComponentInChildren<TMP_Text>(true);
             if (text != null && text.text == label)
             {
-                button.onClick.Invoke();
+                // Through the pointer's click, which skips a button that is not active or interactable.
+                button.OnPointerClick(new PointerEventData(EventSystem.current));
                 Step(1);
                 return;
             }
