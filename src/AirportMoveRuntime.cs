@@ -215,11 +215,12 @@ namespace telvedex.Airport_Remixed
                         FindTarget(button.target, button.targetId) ?? (menuFn != null ? FindTarget(menuFn.target, menuFn.targetId) : null),
                         false, fromLocal);
                     // A button without steps falls back to the function named in actionMenuId, or
-                    // to a fixed function for the listed button ids.
-                    if (button.steps == null || button.steps.Length == 0)
+                    // to a fixed function for the listed button ids. Only the clicker runs it and
+                    // sends it as a "seq" event, so other players run it once, from that event.
+                    if (fromLocal && (button.steps == null || button.steps.Length == 0))
                     {
                         LayoutFunction fallback = FindFunctionById(button.actionMenuId) ?? FindPhotoboothMenuFunction(button);
-                        if (fallback != null) RunFunction(fallback, fromLocal);
+                        if (fallback != null) RunFunction(fallback, true);
                     }
                 }
             }

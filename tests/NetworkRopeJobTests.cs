@@ -91,6 +91,15 @@ namespace telvedex.Airport_Remixed.Tests
             Assert.Single(PhotonHost.Outbox);
             Click("Flash");
             Assert.Equal(new object[] { Tag, "button", "btn-078ba4e2" }, PhotonHost.Outbox[1].content);
+            // Another player given the click's events runs the step-less button's fallback once.
+            Animator signboard = TestHost.Find("Map/Signboard").GetComponent<Animator>();
+            int pulses = signboard.Calls.Count(c => c == "SetTrigger Pulse");
+            foreach (var sent in PhotonHost.Outbox.Skip(1).ToList())
+            {
+                Receive((object[])sent.content);
+            }
+            TestHost.Frames(1);
+            Assert.Equal(pulses + 1, signboard.Calls.Count(c => c == "SetTrigger Pulse"));
 
             // Become master, a player joins, a guest asks: each time the clock goes out.
             PhotonHost.Outbox.Clear();
