@@ -311,21 +311,6 @@ namespace Photon.Pun
             return player;
         }
 
-        // Another player leaves (OnPlayerLeftRoom); a leaving master hands over to the lowest actor.
-        public static void RemovePlayer(Player player)
-        {
-            RequireRoom();
-            if (player == null || player.IsLocal || !PhotonNetwork.Players.Remove(player)) return;
-            PhotonNetwork.Notify<IInRoomCallbacks>(c => c.OnPlayerLeftRoom(player));
-            if (PhotonNetwork.Master == player)
-            {
-                Player lowest = PhotonNetwork.Players[0];
-                foreach (Player p in PhotonNetwork.Players)
-                    if (p.ActorNumber < lowest.ActorNumber) lowest = p;
-                SwitchMaster(lowest);
-            }
-        }
-
         // The room's master client changes (OnMasterClientSwitched on every registered IInRoomCallbacks).
         public static void SwitchMaster(Player newMaster)
         {

@@ -71,8 +71,6 @@ namespace UnityEngine
         public int fullPathHash => Animator.StringToHash("Base Layer." + _name);
         public float length { get; }
         public float speed { get; }
-        // Nothing advances, so a state always sits at its start.
-        public float normalizedTime => 0f;
         public bool IsName(string name) => name == _name || name == "Base Layer." + _name;
     }
 
@@ -257,13 +255,6 @@ namespace UnityEngine
                 _values[name] = 1f;
         }
 
-        public void ResetTrigger(string name)
-        {
-            Record("ResetTrigger " + name);
-            if (Parameter(name) != null)
-                _values[name] = 0f;
-        }
-
         public void SetBool(string name, bool value)
         {
             Record("SetBool " + name + " " + value);
@@ -309,7 +300,6 @@ namespace UnityEngine
         [SerializeField] internal string[] m_ClipNames = new string[0];
         private readonly Dictionary<string, AnimationState> _states = new Dictionary<string, AnimationState>(StringComparer.Ordinal);
         private readonly List<string> _calls = new List<string>();
-        private string _playing;
 
         /// <summary>The default clip (Play() plays it). AddClip sets it when there is none yet, as
         /// the editor does for a component's first clip.</summary>
@@ -319,9 +309,7 @@ namespace UnityEngine
             set => m_Clip = value;
         }
 
-        public bool isPlaying => _playing != null;
-
-        /// <summary>Host side: everything asked of this component ("Play FanSpin", "Rewind", "Stop").</summary>
+        /// <summary>Host side: everything asked of this component ("Play FanSpin", "Rewind").</summary>
         public IReadOnlyList<string> Calls => _calls;
 
         /// <summary>Host side: the clip name last asked to play, or null.</summary>
@@ -344,8 +332,6 @@ namespace UnityEngine
             if (m_Clip == null)
                 m_Clip = clip;
         }
-
-        public int GetClipCount() => m_Clips.Length;
 
         /// <summary>The state of the clip added under that name (or the default clip's name), else null.</summary>
         public AnimationState this[string name]
@@ -396,25 +382,14 @@ namespace UnityEngine
                 other.enabled = false;
             state.enabled = true;
             state.weight = 1f;
-            _playing = animation;
             return true;
         }
-
-        public bool IsPlaying(string name) => _playing != null && _playing == name;
 
         public void Rewind()
         {
             _calls.Add("Rewind");
             foreach (AnimationState s in _states.Values)
                 s.time = 0f;
-        }
-
-        public void Stop()
-        {
-            _calls.Add("Stop");
-            foreach (AnimationState s in _states.Values)
-                s.enabled = false;
-            _playing = null;
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the engine's Behaviour and MonoBehaviour (UnityEngine): enabled state, the script
 // messages (Awake, OnEnable, Start, Update, OnGUI, OnDisable, OnDestroy, found by name, private ones
-// too) and coroutines (Coroutine, StartCoroutine, StopCoroutine, StopAllCoroutines).
+// too) and coroutines (Coroutine, StartCoroutine, StopAllCoroutines).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -145,19 +145,6 @@ namespace UnityEngine
             if (co.Step())
                 Coroutine.Running.Add(co);
             return co;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.owner == this)
-                routine.done = true;
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine co in Coroutine.Running)
-                if (co.owner == this && ReferenceEquals(co.routine, routine))
-                    co.done = true;
         }
 
         public void StopAllCoroutines()

@@ -77,11 +77,6 @@ namespace UnityEngine.SceneManagement
             return m_data != null && m_data.loaded;
         }
 
-        public int rootCount
-        {
-            get { return m_data != null ? m_data.roots.Count : 0; }
-        }
-
         public GameObject[] GetRootGameObjects()
         {
             return m_data != null ? m_data.roots.ToArray() : new GameObject[0];

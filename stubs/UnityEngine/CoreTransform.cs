@@ -106,12 +106,6 @@ namespace UnityEngine
             get { return rotation * Vector3.up; }
         }
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
         public Vector3 TransformPoint(Vector3 point)
         {
             Vector3 p = m_localPosition + m_localRotation * Vector3.Scale(m_localScale, point);
@@ -287,16 +281,6 @@ namespace UnityEngine
         {
             list.Remove(item);
             list.Insert(Math.Max(0, Math.Min(index, list.Count)), item);
-        }
-
-        public void SetAsFirstSibling()
-        {
-            SetSiblingIndex(0);
-        }
-
-        public void SetAsLastSibling()
-        {
-            SetSiblingIndex(int.MaxValue);
         }
 
         // True for the object itself and for anything under parent.

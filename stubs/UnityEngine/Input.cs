@@ -70,11 +70,6 @@ namespace UnityEngine
 
         /// <summary>True only in the frame the key went down.</summary>
         public static bool GetKeyDown(KeyCode key) => _now.Contains(key) && !_before.Contains(key);
-
-        /// <summary>True only in the frame the key was let go.</summary>
-        public static bool GetKeyUp(KeyCode key) => !_now.Contains(key) && _before.Contains(key);
-
-        public static bool anyKey => _now.Count > 0;
     }
 
     public static class Time
@@ -144,13 +139,5 @@ namespace UnityEngine
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
         public static bool fullScreen { get; set; } = true;
-
-        /// <summary>Host side too: the window's size in pixels.</summary>
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-            fullScreen = fullscreen;
-        }
     }
 }

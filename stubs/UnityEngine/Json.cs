@@ -65,10 +65,5 @@ namespace UnityEngine
                 throw new ArgumentException("JSON parse error: " + ex.Message, nameof(json), ex);
             }
         }
-
-        public static string ToJson(object obj)
-        {
-            return obj == null ? string.Empty : JsonSerializer.Serialize(obj, obj.GetType(), Options);
-        }
     }
 }

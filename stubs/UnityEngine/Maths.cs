@@ -557,20 +557,6 @@ namespace UnityEngine
         {
             return layer >= 0 && layer < Names.Length && Names[layer] != null ? Names[layer] : string.Empty;
         }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            if (layerNames == null)
-                return 0;
-            foreach (string n in layerNames)
-            {
-                int layer = NameToLayer(n);
-                if (layer >= 0)
-                    mask |= 1 << layer;
-            }
-            return mask;
-        }
     }
 
     // Number formatting shared by the ToString methods (invariant culture, as the engine prints).

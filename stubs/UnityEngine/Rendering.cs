@@ -204,14 +204,6 @@ namespace UnityEngine
 
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
 
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-
-        public string[] shaderKeywords
-        {
-            get => _keywords.ToArray();
-            set => _keywords = new List<string>(value ?? new string[0]);
-        }
-
         public void SetOverrideTag(string tag, string val)
         {
             if (string.IsNullOrEmpty(val))
@@ -276,11 +268,6 @@ namespace UnityEngine
                 _pixels[y * width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            return x >= 0 && y >= 0 && x < width && y < height ? _pixels[y * width + x] : default(Color);
-        }
-
         public void Apply()
         {
             AppliedCount++;
@@ -308,32 +295,11 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         [SerializeField] internal Mesh m_Mesh;
-        // Whether m_Mesh is this filter's own copy (made by the mesh getter); copies start without.
-        private Mesh _ownedMesh;
 
         public Mesh sharedMesh
         {
             get => m_Mesh;
             set => m_Mesh = value;
-        }
-
-        /// <summary>This filter's own copy of the shared mesh, made on first read (name + " Instance").</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh != null && !ReferenceEquals(m_Mesh, _ownedMesh))
-                {
-                    _ownedMesh = new Mesh { name = m_Mesh.name + " Instance", bounds = m_Mesh.bounds };
-                    m_Mesh = _ownedMesh;
-                }
-                return m_Mesh;
-            }
-            set
-            {
-                m_Mesh = value;
-                _ownedMesh = value;
-            }
         }
     }
 
@@ -383,8 +349,6 @@ namespace UnityEngine
             get => m_Enabled;
             set => m_Enabled = value;
         }
-
-        public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -475,8 +439,6 @@ namespace UnityEngine
             else
                 _block.CopyTo(dest);
         }
-
-        public bool HasPropertyBlock() => _block != null;
     }
 
     public class MeshRenderer : Renderer

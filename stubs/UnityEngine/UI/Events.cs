@@ -1,5 +1,5 @@
 // Stand-in for the engine's UnityEngine.Events: UnityAction and a UnityEvent whose runtime listeners
-// really run (AddListener, RemoveListener, RemoveAllListeners, Invoke). Persistent (serialized)
+// really run (AddListener, RemoveAllListeners, Invoke). Persistent (serialized)
 // listeners are not modelled.
 using System.Collections.Generic;
 
@@ -14,11 +14,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call)
         {
             if (call != null) _listeners.Add(call);
-        }
-
-        public void RemoveListener(UnityAction call)
-        {
-            _listeners.Remove(call);
         }
 
         public void RemoveAllListeners()
