@@ -172,7 +172,7 @@ namespace telvedex.Airport_Remixed
                     {
                         new LayoutStep
                         {
-                            kind = "move", speed = 2f, curve = true, facePath = true, tilt = 15f,
+                            kind = "move", speed = 2f, curve = true, facePath = true, tilt = 2f,
                             poses = new[] { Pose(Main + "/AR_Cube_Shuttle", new Vector3(12f, 0.5f, 26f), new Vector3(0f, 90f, 0f)) }
                         },
                         new LayoutStep { kind = "delay", delay = 1f, poses = new LayoutPose[0] },
