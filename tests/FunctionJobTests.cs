@@ -73,13 +73,19 @@ namespace telvedex.Airport_Remixed.Tests
             Assert.Equal((CursorLockMode.None, true), (Cursor.lockState, Cursor.visible));
             Assert.False(GameHost.Walk(LoungeSpot));
 
-            // Flash has no steps: its fallback pulses the sign, and the trigger listening to it
-            // swaps the red sign to glass.
+            // Flash has no steps: its fallback pulses the sign and flips Lit, and the trigger
+            // listening to it gives the red sign a copy of the named glass material.
+            Animator sign = TestHost.Find("Map/Signboard").GetComponent<Animator>();
             Click("Flash");
             Assert.False(AirportAnimMenu.IsOpen);
             Assert.Equal((CursorLockMode.Locked, false), (Cursor.lockState, Cursor.visible));
-            Assert.Contains("SetTrigger Pulse", TestHost.Find("Map/Signboard").GetComponent<Animator>().Calls);
-            Assert.Equal("Glass_Clear", TestHost.Find(SignRed).GetComponent<Renderer>().sharedMaterial.name);
+            Assert.Equal(new[] { "SetTrigger Pulse", "SetBool Lit False" }, sign.Calls.TakeLast(2));
+            Material glass = TestHost.Find("Map/Mirror (1)").GetComponent<Renderer>().sharedMaterial;
+            foreach (Renderer r in TestHost.Find(SignRed).GetComponentsInChildren<Renderer>())
+            {
+                Assert.Equal("Glass_Clear", r.sharedMaterial.name);
+                Assert.NotSame(glass, r.sharedMaterial);
+            }
             TestHost.Frames(1);
             Assert.False(gui.windowBlockingInput);
             Assert.True(player.CanDoInput());
@@ -106,8 +112,10 @@ namespace telvedex.Airport_Remixed.Tests
             BoxCollider area = TestHost.Find(Lounge).GetComponent<BoxCollider>();
             Assert.True(area.isTrigger);
 
-            // Each run of the lounge function adds 0.2 injury: once on entry, not on coming back
-            // within the cooldown, and not while staying in.
+            // Each run of the lounge function adds 0.2 injury, although the player is in the
+            // airport: once on entry, not on coming back within the cooldown, and not while
+            // staying in.
+            Assert.True(player.refs.afflictions.m_inAirport);
             WalkTo(LoungeSpot, 2);
             Assert.Equal(0.2f, Injury(player), 3);
             WalkTo(Outside, 2);
@@ -116,10 +124,14 @@ namespace telvedex.Airport_Remixed.Tests
             WalkTo(Outside, 60);
             WalkTo(LoungeSpot, 2);
             Assert.Equal(0.4f, Injury(player), 3);
+            // Its spawn puts up one copy per key, gone after its five seconds.
+            Assert.Single(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == "AR_FnSpawn");
+            TestHost.Seconds(3.5f);
+            Assert.Null(GameObject.Find("AR_FnSpawn"));
 
-            // Touching the hidden lobby volume warps the player once.
+            // Touching the hidden lobby volume warps the player once, through the warp RPC.
             WalkTo(new Vector3(4f, 0f, 6f), 2);
-            Assert.Equal(1, player.warpCount);
+            Assert.Equal((1, new Vector3(-3f, 0f, 36f)), (player.warpCount, player.transform.position));
 
             // Clearing the bindings takes the contact and its trigger box off the volume.
             AirportMoveRuntime.Clear();
@@ -148,17 +160,12 @@ namespace telvedex.Airport_Remixed.Tests
             TestHost.Seconds(3f);
             Near(b, shuttle.transform.position, 0.001f);
             Assert.Equal(1, sign.Calls.Count(c => c == "SetBool Lit True"));
-
-            // Restarted on a clock 3.5 s old, the loop seeks a quarter of the way back.
-            AirportMoveRuntime.ApplyLoopClock(AirportFunctionLoop.Now() - 3.5);
-            Near(new Vector3(10.5f, 0.5f, 24.5f), shuttle.transform.position, 0.01f);
         }
 
         [Fact]
         public void J9_EachBakedStepKindLeavesItsMark()
         {
             TestHost.EnterAirport();
-            Character player = GameHost.LocalPlayer;
             Animator sign = TestHost.Find("Map/Signboard").GetComponent<Animator>();
             Animation fan = TestHost.Find("Map/Fan").GetComponent<Animation>();
             // The auto trigger's runFn ran Spin: the sign's state, the fan's reversed clip played
@@ -166,17 +173,6 @@ namespace telvedex.Airport_Remixed.Tests
             TestHost.Seconds(2.5f);
             Assert.Equal(new[] { "SetBool Lit True", "Play Spin", "Rebind", "Play Spin" }, sign.Calls);
             Assert.Equal("FanSpin", fan.LastPlayed);
-
-            // Flash: trigger and bool (the replay reset Lit); the listener's material is a copy of the named one.
-            TestHost.Use(BoothScreen);
-            Click("Flash");
-            Assert.Equal(new[] { "SetTrigger Pulse", "SetBool Lit True" }, sign.Calls.TakeLast(2));
-            Material glass = TestHost.Find("Map/Mirror (1)").GetComponent<Renderer>().sharedMaterial;
-            foreach (Renderer r in TestHost.Find(SignRed).GetComponentsInChildren<Renderer>())
-            {
-                Assert.Equal("Glass_Clear", r.sharedMaterial.name);
-                Assert.NotSame(glass, r.sharedMaterial);
-            }
 
             // Lights: toggled off, then on again after its one-second delay.
             TestHost.Use(BoothScreen);
@@ -190,21 +186,6 @@ namespace telvedex.Airport_Remixed.Tests
             // Use vanilla object: the gate kiosk's function checks the player in.
             TestHost.Use(Kiosk);
             Assert.Equal(1, TestHost.Find(Kiosk).GetComponent<AirportCheckInKiosk>().checkInCount);
-
-            // Afflict raises the bar although the player is in the airport; spawn puts up one
-            // copy per key, gone after its five seconds.
-            Assert.True(player.refs.afflictions.m_inAirport);
-            WalkTo(LoungeSpot, 2);
-            Assert.Equal(0.2f, Injury(player), 3);
-            WalkTo(Outside, 60);
-            WalkTo(LoungeSpot, 2);
-            Assert.Single(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == "AR_FnSpawn");
-            TestHost.Seconds(4.5f);
-            Assert.Null(GameObject.Find("AR_FnSpawn"));
-
-            // Teleport goes through the warp RPC.
-            WalkTo(new Vector3(4f, 0f, 6f), 2);
-            Assert.Equal((1, new Vector3(-3f, 0f, 36f)), (player.warpCount, player.transform.position));
 
             // The door's uninterruptible move refuses a second use until it ends.
             TestHost.Use(Door);

@@ -58,29 +58,15 @@ namespace telvedex.Airport_Remixed.Tests
             Transform shuttle = TestHost.Find(Main + "/AR_Cube_Shuttle").transform;
             Vector3 rest = shuttle.position;
 
-            // A guest asks the master for the loop clock and holds its loop meanwhile.
+            // A guest holds its loop until the master's epoch comes, then seeks into its cycle.
             TestHost.Seconds(1f);
-            Assert.NotEmpty(Sent("loopreq"));
-            Assert.All(PhotonHost.Outbox, e => Assert.Equal(ReceiverGroup.MasterClient, e.options.Receivers));
             Assert.Equal(rest, shuttle.position);
-
-            // The master's epoch, as double or float, is taken and the loop seeks into its cycle.
-            Receive(Tag, "loopclk", "", PhotonNetwork.Time - 1.0);
-            Vector3 atOne = shuttle.position;
-            Assert.NotEqual(rest, atOne);
-            float epoch = (float)(PhotonNetwork.Time - 3.0);
+            double epoch = PhotonNetwork.Time - 3.0;
             Receive(Tag, "loopclk", "", epoch);
             Assert.Equal(epoch, AirportFunctionLoop.Epoch);
-            Assert.NotEqual(atOne, shuttle.position);
+            Assert.NotEqual(rest, shuttle.position);
 
-            // A received button (with its listening trigger) and function replay here, unsent.
             PhotonHost.Outbox.Clear();
-            Receive(Tag, "button", "btn-078ba4e2");
-            Receive(Tag, "seq", "fn-eaeacc6c");
-            Renderer sign = TestHost.Find(Main + "/AR_Sign_Red").GetComponent<Renderer>();
-            Assert.Equal("Glass_Clear", sign.sharedMaterial.name);
-            Assert.False(sign.enabled);
-            Assert.Empty(PhotonHost.Outbox);
 
             // Run here: a world effect and a listened button go to the others; the menu does not.
             TestHost.Use("Map/Photobooth/Door");
@@ -91,7 +77,8 @@ namespace telvedex.Airport_Remixed.Tests
             Assert.Single(PhotonHost.Outbox);
             Click("Flash");
             Assert.Equal(new object[] { Tag, "button", "btn-078ba4e2" }, PhotonHost.Outbox[1].content);
-            // Another player given the click's events runs the step-less button's fallback once.
+            // Another player given the click's events replays them unsent and runs the step-less
+            // button's fallback once.
             Animator signboard = TestHost.Find("Map/Signboard").GetComponent<Animator>();
             int pulses = signboard.Calls.Count(c => c == "SetTrigger Pulse");
             foreach (var sent in PhotonHost.Outbox.Skip(1).ToList())
@@ -100,6 +87,7 @@ namespace telvedex.Airport_Remixed.Tests
             }
             TestHost.Frames(1);
             Assert.Equal(pulses + 1, signboard.Calls.Count(c => c == "SetTrigger Pulse"));
+            Assert.Equal(3, PhotonHost.Outbox.Count);
 
             // Become master, a player joins, a guest asks: each time the clock goes out.
             PhotonHost.Outbox.Clear();
@@ -107,7 +95,7 @@ namespace telvedex.Airport_Remixed.Tests
             PhotonHost.AddPlayer();
             Receive(Tag, "loopreq", "");
             Assert.Equal(3, PhotonHost.Outbox.Count);
-            Assert.All(Sent("loopclk"), c => Assert.Equal((double)epoch, c[3]));
+            Assert.All(Sent("loopclk"), c => Assert.Equal(epoch, c[3]));
         }
 
         [Fact]

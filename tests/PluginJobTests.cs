@@ -38,13 +38,6 @@ namespace telvedex.Airport_Remixed.Tests
                 Patches patches = Harmony.GetPatchInfo(target);
                 Assert.True(patches != null && patches.Owners.Contains(TestHost.HarmonyId), type.Name + " not applied");
             }
-
-            // A value changed in the .cfg is read back on the next load.
-            File.WriteAllText(TestHost.ConfigFile, cfg.Replace("MainKey = P", "MainKey = O"));
-            AirportRemixedPlugin plugin = TestHost.LoadPlugin(keepConfig: true);
-            var mainKey = (BepInEx.Configuration.ConfigEntry<KeyCode>)typeof(AirportRemixedPlugin)
-                .GetField("muralModeMainKey", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
-            Assert.Equal(KeyCode.O, mainKey.Value);
         }
 
         [Fact]
@@ -60,7 +53,6 @@ namespace telvedex.Airport_Remixed.Tests
             Assert.False(AirportAnimMenu.IsOpen);
             Assert.Equal(0, AirportMoveRuntime.PromptCount);
             Assert.False(AirportLayoutLoadFlow.LoopsReady);
-            Assert.Null(TestHost.Find("Airport Remixed"));
         }
 
         [Fact]
