@@ -162,7 +162,6 @@ namespace UnityEngine
         internal static readonly List<Coroutine> Running = new List<Coroutine>();
 
         internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator routine;
         private readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal bool done;
         internal int lastFrame;
@@ -171,7 +170,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            this.routine = routine;
             m_stack.Push(routine);
         }
 
