@@ -3,9 +3,7 @@ using System.Linq;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace telvedex.Airport_Remixed.Tests
@@ -43,14 +41,6 @@ namespace telvedex.Airport_Remixed.Tests
                 .Select(e => (object[])e.content).ToList();
         }
 
-        private static void Click(string label)
-        {
-            Button button = Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
-                .First(b => b.GetComponentInChildren<TMP_Text>(true).text == label);
-            button.onClick.Invoke();
-            TestHost.Frames(1);
-        }
-
         [Fact]
         public void J10_SyncInAStandInRoom()
         {
@@ -75,7 +65,8 @@ namespace telvedex.Airport_Remixed.Tests
             TestHost.Use(BoothScreen);
             Assert.True(AirportAnimMenu.IsOpen);
             Assert.Single(PhotonHost.Outbox);
-            Click("Flash");
+            FunctionJobTests.Click("Flash");
+            TestHost.Frames(1);
             Assert.Equal(new object[] { Tag, "button", "btn-078ba4e2" }, PhotonHost.Outbox[1].content);
             // Another player given the click's events replays them unsent and runs the step-less
             // button's fallback once.
