@@ -1093,8 +1093,9 @@ namespace telvedex.Airport_Remixed
             }
             animator.Play(clipName, 0, 0f);
             animator.Update(0f);
-            // A clip found by name counts as success even with no state of that hash.
-            if (clip != null || animator.HasState(0, hash))
+            // A clip whose state has another name plays nothing here, so it counts as a miss and
+            // the trigger, legacy and other animators get their turn.
+            if (animator.HasState(0, hash))
             {
                 return true;
             }

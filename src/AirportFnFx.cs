@@ -149,7 +149,8 @@ namespace telvedex.Airport_Remixed
             var list = go.GetComponentsInChildren<IInteractible>(true);
             if (list == null || list.Length == 0)
                 list = go.GetComponentsInParent<IInteractible>(true);
-            IInteractible first = checkIn;
+            // A kiosk that failed both calls above is not used again.
+            IInteractible first = null;
             if (first == null)
             {
                 for (int i = 0; i < list.Length; i++)
@@ -157,16 +158,17 @@ namespace telvedex.Airport_Remixed
                     var it = list[i];
                     // The first non-hook interactible is kept as a fallback, but one that reports
                     // itself interactible wins and ends the search.
-                    if (it == null || it is AirportFnHook) continue;
-                    first = it;
-                    if (it.IsInteractible(ch)) break;
+                    if (it == null || it is AirportFnHook || (checkIn != null && it == (IInteractible)checkIn)) continue;
+                    bool ready = it.IsInteractible(ch);
+                    if (first == null || ready) first = it;
+                    if (ready) break;
                 }
             }
             if (first == null)
             {
                 // Last resort: the active check-in kiosk nearest to the piece.
                 var gateKiosk = FindGateKioskNear(go);
-                if (gateKiosk != null) first = gateKiosk;
+                if (gateKiosk != null && gateKiosk != checkIn) first = gateKiosk;
             }
             if (first == null)
             {
@@ -343,6 +345,7 @@ namespace telvedex.Airport_Remixed
             public Collider collider;
             public bool isTrigger;
             public bool enabled;
+            public bool convex;
         }
 
         private readonly List<ColliderState> _saved = new List<ColliderState>();
@@ -356,6 +359,8 @@ namespace telvedex.Airport_Remixed
         private readonly List<RendererState> _savedRenderers = new List<RendererState>();
         private Collider _addedTrigger;
         private bool _prepared;
+        private Rigidbody _addedBody;
+        private bool _bodyKinematic, _bodyGravity, _bodyDetects;
 
         /// <summary>Areas prepare at spawn; touch pieces add a small trigger only when needed.</summary>
         internal void Arm(LayoutFunction function, bool areaVolume)
@@ -407,10 +412,16 @@ namespace telvedex.Airport_Remixed
                 if (_saved[i].collider == null) continue;
                 _saved[i].collider.isTrigger = _saved[i].isTrigger;
                 _saved[i].collider.enabled = _saved[i].enabled;
+                if (_saved[i].collider is MeshCollider mc) mc.convex = _saved[i].convex;
             }
             if (_addedTrigger != null)
                 Destroy(_addedTrigger);
             _addedTrigger = null;
+            // A body the prep added goes; one it found gets its own settings back.
+            var rb = GetComponent<Rigidbody>();
+            if (_addedBody != null) Destroy(_addedBody);
+            else if (rb != null) { rb.isKinematic = _bodyKinematic; rb.useGravity = _bodyGravity; rb.detectCollisions = _bodyDetects; }
+            _addedBody = null;
             _prepared = false;
             _saved.Clear();
             _savedRenderers.Clear();
@@ -442,7 +453,7 @@ namespace telvedex.Airport_Remixed
             for (int i = 0; i < cols.Length; i++)
             {
                 if (cols[i] == null) continue;
-                _saved.Add(new ColliderState { collider = cols[i], isTrigger = cols[i].isTrigger, enabled = cols[i].enabled });
+                _saved.Add(new ColliderState { collider = cols[i], isTrigger = cols[i].isTrigger, enabled = cols[i].enabled, convex = cols[i] is MeshCollider mc && mc.convex });
                 var mesh = cols[i] as MeshCollider;
                 // Non-convex mesh colliders are made convex before becoming triggers.
                 if (mesh != null && !mesh.convex)
@@ -462,7 +473,8 @@ namespace telvedex.Airport_Remixed
             }
 
             var rb = GetComponent<Rigidbody>();
-            if (rb == null) rb = gameObject.AddComponent<Rigidbody>();
+            if (rb == null) rb = _addedBody = gameObject.AddComponent<Rigidbody>();
+            else { _bodyKinematic = rb.isKinematic; _bodyGravity = rb.useGravity; _bodyDetects = rb.detectCollisions; }
             // Kinematic so trigger callbacks still fire without the volume moving.
             rb.isKinematic = true;
             rb.useGravity = false;

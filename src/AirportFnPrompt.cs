@@ -58,7 +58,9 @@ namespace telvedex.Airport_Remixed
         {
             for (int i = 0; i < _hooks.Count; i++)
             {
-                if (_hooks[i] != null) { UnityEngine.Object.Destroy(_hooks[i]); }
+                // Removed at once: a hook still pending destruction would be found and reused by
+                // an Attach in the same frame, then vanish at frame end.
+                if (_hooks[i] != null) { UnityEngine.Object.DestroyImmediate(_hooks[i]); }
             }
             _hooks.Clear();
 

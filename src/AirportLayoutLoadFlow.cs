@@ -322,7 +322,9 @@ namespace telvedex.Airport_Remixed
                 return;
             }
 
-            for (var i = 0; i < detached.Count; i++)
+            // Restored last-detached first: each index was taken after the earlier siblings had
+            // left, so it only holds once they are back.
+            for (var i = detached.Count - 1; i >= 0; i--)
             {
                 var t = detached[i];
                 if (t == null)

@@ -553,7 +553,7 @@ namespace telvedex.Airport_Remixed
             string res = EmbeddedResourceName;
             // If the exact resource name is absent, the first resource whose name ends in the
             // default file name is used instead.
-            if (asm.GetManifestResourceStream(res) == null)
+            if (asm.GetManifestResourceInfo(res) == null)
             {
                 string[] names = asm.GetManifestResourceNames();
                 for (int i = 0; i < names.Length; i++)

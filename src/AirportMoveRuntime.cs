@@ -124,9 +124,11 @@ namespace telvedex.Airport_Remixed
             // loop.
             for (int i = Jobs.Count - 1; i >= 0; i--)
             {
-                if (StepJob(Jobs[i])) continue;
+                // A runFn step may restart a job below this one and shift the list, so the
+                // finished job is removed by reference; one that restarted itself is already gone.
                 SeqJob done = Jobs[i];
-                Jobs.RemoveAt(i);
+                if (StepJob(done)) continue;
+                Jobs.Remove(done);
                 // Only trigger runs that advanced state can schedule an autoAfter re-run.
                 if (done != null && done.advanceState)
                     ArmAutoAfter(done.id);
@@ -1254,6 +1256,9 @@ namespace telvedex.Airport_Remixed
                     AirportRemixedPlugin.Logger?.LogInfo((AirportAnimPlayback.IsArea(fn) ? "Area" : "Touch") + " trigger on '" + go.name + "'.");
                     continue;
                 }
+                // An earlier prompt on this object is torn down before its hooks are taken over.
+                AirportFnPrompt replaced;
+                if (Prompts.TryGetValue(go, out replaced) && replaced != null) replaced.Teardown();
                 AirportFnPrompt prompt = new AirportFnPrompt();
                 prompt.Attach(go, fn);
                 // Prompts are keyed by object, so a second prompt trigger on the same object

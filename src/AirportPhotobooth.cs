@@ -74,10 +74,7 @@ namespace telvedex.Airport_Remixed
                     return false;
             }
 
-            // Below the inside plane on x counts as inside.
-            if (worldPoint.x < kiosk.insidePlaneTf.position.x)
-                return true;
-
+            // The direction test decides; it turns with the booth, where a fixed world x would not.
             return IsCharacterInside(kiosk, worldPoint);
         }
 
@@ -151,7 +148,8 @@ namespace telvedex.Airport_Remixed
             for (int i = 0; i < renderers.Length; i++)
             {
                 Renderer r = renderers[i];
-                if (r == null || !r.enabled)
+                // An inactive renderer has no bounds of its own, only an empty box at the origin.
+                if (r == null || !r.enabled || !r.gameObject.activeInHierarchy)
                     continue;
 
                 // Skip meshes that sit far from the booth's pivot.

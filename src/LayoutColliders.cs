@@ -107,8 +107,8 @@ internal static class LayoutColliders
         }
 
         var n = 0;
-        // Counts each change made, so one collider can add 2 when it is both un-convexed and
-        // turned into a trigger.
+        // Counts each change made. A net's mesh collider keeps its convex shape, as a concave
+        // mesh can't be a trigger.
         var cols = hoop.GetComponentsInChildren<Collider>(includeInactive: true);
         for (var i = 0; i < cols.Length; i++)
         {
@@ -119,7 +119,7 @@ internal static class LayoutColliders
             }
 
             var mesh = col as MeshCollider;
-            if (mesh != null && mesh.convex)
+            if (mesh != null && mesh.convex && !IsNetName(col.transform))
             {
                 mesh.convex = false;
                 n++;

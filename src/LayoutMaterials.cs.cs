@@ -102,9 +102,9 @@ namespace telvedex.Airport_Remixed
                 return cached;
 
             UnityEngine.Material found = FindByNameUncached(materialName, trimmed);
-            // Misses are not cached, so a name that is never found repeats the full scene scan on
-            // every call.
-            if (found != null)
+            // Misses and partial matches are not cached, so a name that is never found exactly
+            // repeats the full scene scan on every call, and a later exact material still wins.
+            if (found != null && MaterialNameEquals(found, materialName, trimmed))
                 NameCache[trimmed] = found;
             return found;
         }
@@ -174,11 +174,9 @@ namespace telvedex.Airport_Remixed
                 if (p.hasTexture && !string.IsNullOrEmpty(p.texture))
                     ApplyTexture(p.gameObject, p.texture);
 
-                if (p.hasColor)
+                // A dummy captured colour is skipped alone; the saved UV below still applies.
+                if (p.hasColor && !LayoutSkip.IsDummyCapturedColor(p.color))
                 {
-                    if (LayoutSkip.IsDummyCapturedColor(p.color))
-                        continue;
-
                     ApplyColorForced(p.gameObject, p.color);
                     // The forced colour path already switches to opaque at alpha 0.999 and above.
                     // This repeats the opaque setup across own and child renderers for fully

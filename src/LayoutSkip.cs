@@ -339,7 +339,8 @@ internal static class LayoutSkip
         for (var i = 0; i < renderers.Length; i++)
         {
             var r = renderers[i];
-            if (r == null || !r.enabled)
+            // An inactive renderer has no bounds of its own, only an empty box at the origin.
+            if (r == null || !r.enabled || !r.gameObject.activeInHierarchy)
             {
                 continue;
             }
@@ -416,9 +417,10 @@ internal static class LayoutSkip
             return true;
         }
 
-        // "AR_Seats" counts only as the whole path or after a slash, so names like "XAR_Seats" at
-        // the root are not matched.
-        return path == "AR_Seats" || path.IndexOf("/AR_Seats", System.StringComparison.OrdinalIgnoreCase) >= 0;
+        // "AR_Seats" counts only as the whole path, the root of one, or after a slash, so names
+        // like "XAR_Seats" at the root are not matched.
+        return path == "AR_Seats" || path.StartsWith("AR_Seats/", System.StringComparison.OrdinalIgnoreCase)
+               || path.IndexOf("/AR_Seats", System.StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
     public static bool IsKioskPrompt(string path)

@@ -51,6 +51,12 @@ namespace telvedex.Airport_Remixed.Tests
             TestHost.Seconds(2.1f);
             Near(new Vector3(-20f, 1.1f, -9f), door.transform.position, 0.001f);
             Assert.Equal("Open", doorHook.GetInteractionText());
+
+            // Prompts rebuilt within one frame keep a hook on each of the door's colliders.
+            AirportMoveRuntime.FinishBind();
+            TestHost.Frames(1);
+            Assert.All(door.GetComponentsInChildren<Collider>(), c => Assert.NotNull(c.GetComponent<AirportFnHook>()));
+            Assert.Equal(("Open", true), TestHost.Use(Door));
         }
 
         [Fact]

@@ -248,6 +248,30 @@ namespace telvedex.Airport_Remixed.Tests
             Assert.Single(TestHost.Log, l => l.Contains("Loop 'fn-idle' has no move/wait time"));
         }
 
+        [Fact]
+        public void RunFn_RestartsAJobBelowItWhileTheFinishedJobEnds()
+        {
+            TestHost.EnterAirport();
+            AirportMoveRuntime.Clear();
+            GameObject probe = new GameObject("AR_RunFnProbe", typeof(MeshFilter), typeof(MeshRenderer));
+            var slow = new LayoutFunction { id = "fn-slow", kind = "sequence", target = "AR_RunFnProbe", steps = new[] { Delay(1f), Step("toggle") } };
+            var kick = new LayoutFunction
+            {
+                id = "fn-kick", kind = "sequence",
+                steps = new[] { Delay(0.2f), new LayoutStep { kind = "runFn", actionMenuId = "fn-slow", poses = new LayoutPose[0] } }
+            };
+            AirportMoveRuntime.Bind(slow);
+            AirportMoveRuntime.Bind(kick);
+            AirportMoveRuntime.RunFunction(slow, false);
+            AirportMoveRuntime.RunFunction(kick, false);
+
+            // Restarted at 0.2 s, the slow job toggles the probe off one second later.
+            TestHost.Seconds(1.1f);
+            Assert.True(probe.GetComponent<MeshRenderer>().enabled);
+            TestHost.Seconds(0.2f);
+            Assert.False(probe.GetComponent<MeshRenderer>().enabled);
+        }
+
         // ---- AirportFnFx ----
 
         [Fact]
@@ -294,15 +318,19 @@ namespace telvedex.Airport_Remixed.Tests
             BoxCollider off = new GameObject("Part").AddComponent<BoxCollider>();
             off.transform.SetParent(piece.transform);
             off.enabled = false;
+            MeshCollider shell = new GameObject("Shell").AddComponent<MeshCollider>();
+            shell.transform.SetParent(piece.transform);
             var area = piece.AddComponent<AirportFnContact>();
             area.Arm(new LayoutFunction(), true);
             Assert.False(piece.GetComponent<MeshRenderer>().enabled);
             Assert.True(off.isTrigger && off.enabled);
+            Assert.True(shell.convex && shell.isTrigger);
             Assert.True(piece.GetComponent<Rigidbody>().isKinematic);
             Object.Destroy(area);
             TestHost.Frames(1);
             Assert.True(piece.GetComponent<MeshRenderer>().enabled);
             Assert.False(off.isTrigger || off.enabled);
+            Assert.False(shell.convex || shell.isTrigger);
 
             // A touch piece without a trigger gets a box trigger, removed with the contact; one
             // with a trigger gets none.

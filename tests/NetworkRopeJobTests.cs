@@ -154,6 +154,11 @@ namespace telvedex.Airport_Remixed.Tests
                 Assert.Equal(at == inside, kiosk.inPhotobooth);
                 Assert.Equal(at == inside, kiosk.displayCamera.enabled);
             }
+            // With the booth turned round, a player on its far side is outside whatever its x.
+            TestHost.Find("Map/Photobooth").transform.rotation = Quaternion.Euler(0f, 270f, 0f);
+            GameHost.Walk(new Vector3(-25f, 0f, 20f));
+            TestHost.Frames(1);
+            Assert.False(kiosk.inPhotobooth);
             Object.Destroy(GameHost.LocalPlayer.gameObject);
             TestHost.Frames(2);
             Assert.False(kiosk.inPhotobooth);

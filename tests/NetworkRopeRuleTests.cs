@@ -185,6 +185,14 @@ namespace telvedex.Airport_Remixed.Tests
 
             // Inside the booth's renderers counts without a kiosk; kiosk parts and far meshes don't.
             Assert.True(AirportPhotoboothLoad.IsOccupied(null, new Vector3(-20f, 1f, -10f)));
+            // An inactive part adds no bounds, to the booth or to a prompt's hitbox.
+            GameObject hidden = Box("Hidden");
+            hidden.transform.SetParent(booth, false);
+            hidden.SetActive(false);
+            var between = new Vector3(-10f, 1f, -5f);
+            Assert.False(AirportPhotoboothLoad.IsOccupied(null, between));
+            Assert.True(LayoutSkip.TryVisualBounds(booth.gameObject, out Bounds visual));
+            Assert.False(visual.Contains(between));
             var north = new Vector3(-20f, 1f, -4f);
             Transform kioskSign = Box("KioskSign").transform;
             kioskSign.SetParent(kiosk.transform);
@@ -198,18 +206,18 @@ namespace telvedex.Airport_Remixed.Tests
             farSign.position = new Vector3(-20f, 1f, 5f);
             Assert.False(AirportPhotoboothLoad.IsOccupied(null, north));
 
-            // Past the inside plane on x counts; beyond it the direction test decides.
+            // Behind the inside plane along the booth's inward axis counts, not a fixed world x.
             Vector3 west = new Vector3(-25f, 1f, 20f), east = new Vector3(-15f, 1f, 20f);
+            Assert.True(AirportPhotoboothLoad.IsOccupied(kiosk, west));
             Assert.False(AirportPhotoboothLoad.IsOccupied(kiosk, east));
             // Turned half round since the capture, inward points the other way.
             booth.rotation = Quaternion.Euler(0f, 270f, 0f);
             Assert.True(AirportPhotoboothLoad.IsOccupied(kiosk, east));
-            Assert.False(AirportPhotoboothLoad.IsCharacterInside(kiosk, west));
-            Assert.True(AirportPhotoboothLoad.IsOccupied(kiosk, west));
+            Assert.False(AirportPhotoboothLoad.IsOccupied(kiosk, west));
 
             // A kiosk whose plane is over 12 units from the booth claims nothing.
             kiosk.insidePlaneTf.position = booth.position + Vector3.right * 13f;
-            Assert.False(AirportPhotoboothLoad.IsOccupied(kiosk, west));
+            Assert.False(AirportPhotoboothLoad.IsOccupied(kiosk, east));
         }
 
         [Fact]

@@ -407,11 +407,14 @@ namespace UnityEngine
             set => sharedMaterial = value;
         }
 
-        /// <summary>World axis-aligned box of the mesh bounds through the transform.</summary>
+        /// <summary>World axis-aligned box of the mesh bounds through the transform; an empty box
+        /// at the origin while the object is inactive.</summary>
         public Bounds bounds
         {
             get
             {
+                if (!gameObject.activeInHierarchy)
+                    return new Bounds(Vector3.zero, Vector3.zero);
                 MeshFilter filter = GetComponent<MeshFilter>();
                 if (filter == null || filter.sharedMesh == null)
                     return new Bounds(transform.position, Vector3.zero);

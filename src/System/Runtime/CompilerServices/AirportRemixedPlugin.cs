@@ -258,9 +258,11 @@ namespace telvedex.Airport_Remixed
             List<LayoutFunction> parsed = new List<LayoutFunction>(entries.Count);
             for (int i = 0; i < entries.Count; i++)
             {
-                LayoutFunction fn = ParseOneFunction(entries[i]);
+                LayoutFunction fn;
                 // Entries that fail to deserialise or have no id are dropped instead of failing
                 // the whole array.
+                try { fn = ParseOneFunction(entries[i]); }
+                catch (ArgumentException) { fn = null; }
                 if (fn != null && !string.IsNullOrEmpty(fn.id))
                     parsed.Add(fn);
             }
