@@ -151,18 +151,15 @@ namespace telvedex.Airport_Remixed
                 list = go.GetComponentsInParent<IInteractible>(true);
             // A kiosk that failed both calls above is not used again.
             IInteractible first = null;
-            if (first == null)
+            for (int i = 0; i < list.Length; i++)
             {
-                for (int i = 0; i < list.Length; i++)
-                {
-                    var it = list[i];
-                    // The first non-hook interactible is kept as a fallback, but one that reports
-                    // itself interactible wins and ends the search.
-                    if (it == null || it is AirportFnHook || (checkIn != null && it == (IInteractible)checkIn)) continue;
-                    bool ready = it.IsInteractible(ch);
-                    if (first == null || ready) first = it;
-                    if (ready) break;
-                }
+                var it = list[i];
+                // The first non-hook interactible is kept as a fallback, but one that reports
+                // itself interactible wins and ends the search.
+                if (it == null || it is AirportFnHook || ReferenceEquals(it, checkIn)) continue;
+                bool ready = it.IsInteractible(ch);
+                if (first == null || ready) first = it;
+                if (ready) break;
             }
             if (first == null)
             {
