@@ -78,7 +78,7 @@ namespace telvedex.Airport_Remixed
             // Non-loop triggers are converted to states. A prompt trigger that would only run a
             // function but has steps gets switched to play them.
             if (string.Equals(fn.kind, KindTrigger, StringComparison.OrdinalIgnoreCase)
-                && !string.Equals(fn.triggerKind, "loop", StringComparison.OrdinalIgnoreCase))
+                && !string.Equals(fn.triggerKind, AirportFunctionLoop.TriggerKind, StringComparison.OrdinalIgnoreCase))
             {
                 EnsureStates(fn);
                 if (IsLookPrompt(fn) && HasPlayableSteps(fn) && fn.action == ActionRunFn)

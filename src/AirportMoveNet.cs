@@ -26,7 +26,7 @@ namespace telvedex.Airport_Remixed
         {
             // Event code 187 is shared with other senders, so everything below still checks the
             // add-on tag in slot 0.
-            if (photonEvent == null || photonEvent.Code != 187)
+            if (photonEvent == null || photonEvent.Code != AirportMoveRuntime.EventCode)
             {
                 return;
             }
@@ -39,7 +39,7 @@ namespace telvedex.Airport_Remixed
                 return;
             }
 
-            if (!string.Equals(payload[0] as string, "telvedex.Airport_Remixed", System.StringComparison.Ordinal))
+            if (!string.Equals(payload[0] as string, AirportMoveRuntime.Magic, System.StringComparison.Ordinal))
             {
                 return;
             }

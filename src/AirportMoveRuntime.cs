@@ -431,9 +431,9 @@ namespace telvedex.Airport_Remixed
             try
             {
                 if (!PhotonNetwork.InRoom || !AirportFunctionLoop.HasEpoch) return;
-                // Loop clock payload is [Magic, "loopclk", "", epoch], sent to the other players
+                // Loop clock payload is [Magic, ClockKind, "", epoch], sent to the other players
                 // only.
-                object[] content = new object[] { Magic, "loopclk", string.Empty, AirportFunctionLoop.Epoch };
+                object[] content = new object[] { Magic, AirportFunctionLoop.ClockKind, string.Empty, AirportFunctionLoop.Epoch };
                 RaiseEventOptions options = new RaiseEventOptions { Receivers = ReceiverGroup.Others };
                 PhotonNetwork.RaiseEvent(EventCode, content, options, SendOptions.SendReliable);
             }
@@ -447,7 +447,7 @@ namespace telvedex.Airport_Remixed
             try
             {
                 if (!PhotonNetwork.InRoom) return;
-                object[] content = new object[] { Magic, "loopreq", string.Empty };
+                object[] content = new object[] { Magic, AirportFunctionLoop.RequestKind, string.Empty };
                 // The request goes only to the master client, which holds the authoritative epoch.
                 RaiseEventOptions options = new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient };
                 PhotonNetwork.RaiseEvent(EventCode, content, options, SendOptions.SendReliable);

@@ -19,7 +19,7 @@ namespace System.Runtime.CompilerServices
 
 namespace telvedex.Airport_Remixed
 {
-    [BepInPlugin("telvedex.Airport_Remixed", "Airport Remixed", "3.0.0")]
+    [BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
     [BepInProcess("PEAK.exe")]
     public class AirportRemixedPlugin : BaseUnityPlugin
     {
