@@ -126,19 +126,19 @@ namespace telvedex.Airport_Remixed
             {
                 // A runFn step may restart a job below this one and shift the list, so the
                 // finished job is removed by reference; one that restarted itself is already gone.
-                SeqJob done = Jobs[i];
-                if (StepJob(done)) continue;
-                Jobs.Remove(done);
+                SeqJob job = Jobs[i];
+                if (StepJob(job)) continue;
+                Jobs.Remove(job);
                 // Only trigger runs that advanced state can schedule an autoAfter re-run.
-                if (done != null && done.advanceState)
-                    ArmAutoAfter(done.id);
+                if (job != null && job.advanceState)
+                    ArmAutoAfter(job.id);
             }
-            for (int wa = Autos.Count - 1; wa >= 0; wa--)
+            for (int i = Autos.Count - 1; i >= 0; i--)
             {
-                Autos[wa].wait -= Time.deltaTime;
-                if (Autos[wa].wait > 0f) continue;
-                LayoutFunction fn = Autos[wa].fn;
-                Autos.RemoveAt(wa);
+                Autos[i].wait -= Time.deltaTime;
+                if (Autos[i].wait > 0f) continue;
+                LayoutFunction fn = Autos[i].fn;
+                Autos.RemoveAt(i);
                 // A timed re-run goes through RunFunction with broadcast, so other players see it.
                 RunFunction(fn, true);
             }
@@ -420,8 +420,7 @@ namespace telvedex.Airport_Remixed
                     && !StartedBackground.Contains(fn.id ?? string.Empty))
                 {
                     StartedBackground.Add(fn.id ?? string.Empty);
-                    LayoutStep[] steps = fn.steps;
-                    StartSteps(fn.id, steps, fn.random, FindTarget(fn.target, fn.targetId), false, false);
+                    StartSteps(fn.id, fn.steps, fn.random, FindTarget(fn.target, fn.targetId), false, false);
                 }
             }
         }
@@ -498,9 +497,9 @@ namespace telvedex.Airport_Remixed
             // warning is logged only once per id until Clear.
             if (cycle < 0.05f)
             {
-                string lid = fn.id != null ? fn.id : string.Empty;
-                if (WarnedEmptyLoop.Add(lid))
-                    AirportRemixedPlugin.Logger?.LogWarning("Loop '" + lid + "' has no move/wait time, so it was not started.");
+                string loopId = fn.id ?? string.Empty;
+                if (WarnedEmptyLoop.Add(loopId))
+                    AirportRemixedPlugin.Logger?.LogWarning("Loop '" + loopId + "' has no move/wait time, so it was not started.");
                 return;
             }
             SeqJob job = new SeqJob();
@@ -629,14 +628,14 @@ namespace telvedex.Airport_Remixed
             int id = go.GetInstanceID();
             // A pose committed by an earlier group in this pass is kept; each pass clears first.
             if (LoopPos.ContainsKey(id)) return;
-            Vector3 rp;
-            Quaternion rr;
+            Vector3 restPos;
+            Quaternion restRot;
             // The rest pose captured for the object is preferred over its live transform, so
             // repeated seeks measure from the same origin even after the object has moved.
-            if (AirportFunctionLoop.TryRest(go, out rp, out rr))
+            if (AirportFunctionLoop.TryRest(go, out restPos, out restRot))
             {
-                LoopPos[id] = rp;
-                LoopRot[id] = rr;
+                LoopPos[id] = restPos;
+                LoopRot[id] = restRot;
             }
             else
             {
@@ -737,16 +736,16 @@ namespace telvedex.Airport_Remixed
             if (go == null) return;
             SeedLoopPose(go);
             int id = go.GetInstanceID();
-            Vector3 seek;
-            Quaternion seekR;
-            if (!LoopPos.TryGetValue(id, out seek)) seek = go.transform.position;
-            if (!LoopRot.TryGetValue(id, out seekR)) seekR = go.transform.rotation;
+            Vector3 fromPos;
+            Quaternion fromRot;
+            if (!LoopPos.TryGetValue(id, out fromPos)) fromPos = go.transform.position;
+            if (!LoopRot.TryGetValue(id, out fromRot)) fromRot = go.transform.rotation;
             Vector3 targetPos = step.poses[0].position;
             Quaternion targetRot = Quaternion.Euler(step.poses[0].euler);
             MoveTrack track = new MoveTrack();
             track.go = go;
-            track.fromPos = seek;
-            track.fromRot = seekR;
+            track.fromPos = fromPos;
+            track.fromRot = fromRot;
             track.toPos = targetPos;
             track.toRot = targetRot;
             track.speed = step.speed;
@@ -923,8 +922,8 @@ namespace telvedex.Airport_Remixed
             if (kind == "teleport")
             {
                 if (!job.fromLocal) return;
-                LayoutPose tp = PickPose(job, step, index);
-                if (tp != null) AirportFnFx.Teleport(tp.position);
+                LayoutPose teleportPose = PickPose(job, step, index);
+                if (teleportPose != null) AirportFnFx.Teleport(teleportPose.position);
                 return;
             }
             if (kind == "afflict")
@@ -935,25 +934,25 @@ namespace telvedex.Airport_Remixed
             if (kind == "interact")
             {
                 if (!job.fromLocal) return;
-                LayoutPose ip = PickPose(job, step, index);
-                GameObject it = ip == null ? job.fallback : (FindTarget(ip.target, ip.targetId) ?? job.fallback);
-                AirportFnFx.Interact(it);
+                LayoutPose interactPose = PickPose(job, step, index);
+                GameObject interactTarget = interactPose == null ? job.fallback : (FindTarget(interactPose.target, interactPose.targetId) ?? job.fallback);
+                AirportFnFx.Interact(interactTarget);
                 return;
             }
             if (kind == "spawn")
             {
-                LayoutPose sp = PickPose(job, step, index);
-                GameObject st = sp == null ? job.fallback : (FindTarget(sp.target, sp.targetId) ?? job.fallback);
-                AirportFnFx.SpawnClone(st, sp, step);
+                LayoutPose spawnPose = PickPose(job, step, index);
+                GameObject spawnTarget = spawnPose == null ? job.fallback : (FindTarget(spawnPose.target, spawnPose.targetId) ?? job.fallback);
+                AirportFnFx.SpawnClone(spawnTarget, spawnPose, step);
                 return;
             }
             if (AirportAnimPlayback.IsAnimKind(kind))
             {
-                GameObject ament = FindTarget(step.animTarget, step.animTargetId) ?? job.fallback;
-                float asec;
-                AirportAnimPlayback.PlayAction(ament, kind, step.clipName, out asec);
+                GameObject animTarget = FindTarget(step.animTarget, step.animTargetId) ?? job.fallback;
+                float animSeconds;
+                AirportAnimPlayback.PlayAction(animTarget, kind, step.clipName, out animSeconds);
                 // The group waits for the longest animation in it.
-                job.wait = Mathf.Max(job.wait, asec);
+                job.wait = Mathf.Max(job.wait, animSeconds);
                 return;
             }
             if (AirportAnimPlayback.IsToggleKind(kind) || AirportAnimPlayback.IsMaterialKind(kind))
@@ -987,9 +986,9 @@ namespace telvedex.Airport_Remixed
         private static void BindCurveAuthored(MoveTrack move, SeqJob job, GameObject target, int index)
         {
             if (move == null) return;
-            Quaternion pf;
-            move.useTurn = FindPrevMoveRot(job, target, index, out pf);
-            move.pathFromRot = pf;
+            Quaternion prevRot;
+            move.useTurn = FindPrevMoveRot(job, target, index, out prevRot);
+            move.pathFromRot = prevRot;
         }
 
         private static bool FindPrevMoveRot(SeqJob job, GameObject target, int index, out Quaternion rot)
@@ -1034,9 +1033,9 @@ namespace telvedex.Airport_Remixed
             Vector3 tangent;
             if (move.curve)
             {
-                Quaternion fr = move.useTurn ? move.pathFromRot : move.fromRot;
-                pos = AirportAnimPlayback.CurvePoint(move.fromPos, move.toPos, fr, move.toRot, move.bend, u, move.useTurn);
-                tangent = AirportAnimPlayback.CurveTangent(move.fromPos, move.toPos, fr, move.toRot, move.bend, u, move.useTurn);
+                Quaternion pathFrom = move.useTurn ? move.pathFromRot : move.fromRot;
+                pos = AirportAnimPlayback.CurvePoint(move.fromPos, move.toPos, pathFrom, move.toRot, move.bend, u, move.useTurn);
+                tangent = AirportAnimPlayback.CurveTangent(move.fromPos, move.toPos, pathFrom, move.toRot, move.bend, u, move.useTurn);
             }
             else { pos = Vector3.Lerp(move.fromPos, move.toPos, u); tangent = move.toPos - move.fromPos; }
             if (!move.facePath)
@@ -1049,10 +1048,10 @@ namespace telvedex.Airport_Remixed
             Vector3 tEnd = t0;
             if (move.curve)
             {
-                Quaternion fr = move.useTurn ? move.pathFromRot : move.fromRot;
-                t0 = AirportAnimPlayback.CurveTangent(move.fromPos, move.toPos, fr, move.toRot, move.bend, 0f, move.useTurn);
-                tMid = AirportAnimPlayback.CurveTangent(move.fromPos, move.toPos, fr, move.toRot, move.bend, 0.5f, move.useTurn);
-                tEnd = AirportAnimPlayback.CurveTangent(move.fromPos, move.toPos, fr, move.toRot, move.bend, 1f, move.useTurn);
+                Quaternion pathFrom = move.useTurn ? move.pathFromRot : move.fromRot;
+                t0 = AirportAnimPlayback.CurveTangent(move.fromPos, move.toPos, pathFrom, move.toRot, move.bend, 0f, move.useTurn);
+                tMid = AirportAnimPlayback.CurveTangent(move.fromPos, move.toPos, pathFrom, move.toRot, move.bend, 0.5f, move.useTurn);
+                tEnd = AirportAnimPlayback.CurveTangent(move.fromPos, move.toPos, pathFrom, move.toRot, move.bend, 1f, move.useTurn);
             }
             float bank = AirportAnimPlayback.TiltBank(t0, tMid, tEnd, move.tilt, u);
             rot = AirportAnimPlayback.FaceAlong(move.fromRot, tangent, t0, tMid, bank);
@@ -1348,8 +1347,8 @@ namespace telvedex.Airport_Remixed
 
         private static GameObject FindPhotoboothRoot()
         {
-            GameObject q = AirportLayoutLoader.FindSceneObject("Map/Photobooth");
-            if (q != null) return q;
+            GameObject booth = AirportLayoutLoader.FindSceneObject("Map/Photobooth");
+            if (booth != null) return booth;
             Scene scene = SceneManager.GetActiveScene();
             if (!scene.IsValid()) return null;
             GameObject[] roots = scene.GetRootGameObjects();
