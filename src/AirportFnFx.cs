@@ -526,10 +526,10 @@ namespace telvedex.Airport_Remixed
 
             // Falls back to a 0.8 x 2 x 0.8 box centred one unit above the character's feet when
             // no collider is found.
-            Collider char_col = loc.GetComponent<Collider>();
-            if (char_col == null) char_col = loc.GetComponentInChildren<Collider>();
-            Bounds char_bounds = char_col != null
-                ? char_col.bounds
+            Collider charCollider = loc.GetComponent<Collider>();
+            if (charCollider == null) charCollider = loc.GetComponentInChildren<Collider>();
+            Bounds charBounds = charCollider != null
+                ? charCollider.bounds
                 : new Bounds(loc.transform.position + Vector3.up, new Vector3(0.8f, 2f, 0.8f));
 
             var cols = GetComponentsInChildren<Collider>(true);
@@ -539,7 +539,7 @@ namespace telvedex.Airport_Remixed
                 if (cols[i] == null || !cols[i].enabled) continue;
                 // A bounding-box test, so it can report overlap at corners the real shape does not
                 // cover.
-                if (cols[i].bounds.Intersects(char_bounds)) { overlap = true; break; }
+                if (cols[i].bounds.Intersects(charBounds)) { overlap = true; break; }
             }
 
             if (overlap)
@@ -550,8 +550,7 @@ namespace telvedex.Airport_Remixed
 
         private void TryEnter(Collider other)
         {
-            Character ch = CharacterFrom(other);
-            TryEnterCharacter(ch);
+            TryEnterCharacter(CharacterFrom(other));
         }
 
         private void TryEnterCharacter(Character ch)

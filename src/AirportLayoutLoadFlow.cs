@@ -219,11 +219,11 @@ namespace telvedex.Airport_Remixed
             var template = GetTemplate(path);
             if (template == null)
             {
-                var parent = path.LastIndexOf('/');
-                if (parent > 0)
+                var lastSlash = path.LastIndexOf('/');
+                if (lastSlash > 0)
                 {
-                    var parentTemplate = GetTemplate(path.Substring(0, parent));
-                    var childName = path.Substring(parent + 1);
+                    var parentTemplate = GetTemplate(path.Substring(0, lastSlash));
+                    var childName = path.Substring(lastSlash + 1);
                     if (parentTemplate != null && !string.IsNullOrEmpty(childName))
                     {
                         var child = parentTemplate.transform.Find(childName);

@@ -73,7 +73,7 @@ namespace telvedex.Airport_Remixed
 
         private static string ReadEmbeddedFunctions()
         {
-            using (System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(EmbeddedFunctionsName))
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(EmbeddedFunctionsName))
             {
                 if (stream == null)
                 {
@@ -454,12 +454,7 @@ namespace telvedex.Airport_Remixed
                 }
             }
 
-            if (loose != null)
-            {
-                return loose;
-            }
-
-            return null;
+            return loose;
         }
 
         private static bool SegmentMatches(Transform t, string segment)
@@ -566,7 +561,7 @@ namespace telvedex.Airport_Remixed
                 }
             }
 
-            using (System.IO.Stream stream = asm.GetManifestResourceStream(res))
+            using (Stream stream = asm.GetManifestResourceStream(res))
             {
                 if (stream == null)
                 {

@@ -86,12 +86,12 @@ namespace telvedex.Airport_Remixed
                 return false;
 
             GameObject booth = AirportLayoutLoader.FindSceneObject(BoothPath);
-            Transform bt = booth != null ? booth.transform : kiosk.transform;
+            Transform boothTransform = booth != null ? booth.transform : kiosk.transform;
 
             Quaternion vanilla = _captured ? _vanillaRotation : Quaternion.identity;
             // Removes the baked rotation and applies the current one, so if the booth is unrotated
             // since capture, inward is world +x.
-            Vector3 inward = bt.rotation * Quaternion.Inverse(vanilla) * Vector3.right;
+            Vector3 inward = boothTransform.rotation * Quaternion.Inverse(vanilla) * Vector3.right;
             // Guards against a near-zero axis before the dot product.
             if (inward.sqrMagnitude < 0.0001f)
                 inward = Vector3.right;
@@ -140,10 +140,10 @@ namespace telvedex.Airport_Remixed
             if (booth == null)
                 return false;
 
-            Vector3 bp = booth.transform.position;
+            Vector3 boothPosition = booth.transform.position;
 
             Renderer[] renderers = booth.GetComponentsInChildren<Renderer>(true);
-            Bounds local = default;
+            Bounds boothBounds = default;
             bool hasBounds = false;
             for (int i = 0; i < renderers.Length; i++)
             {
@@ -153,7 +153,7 @@ namespace telvedex.Airport_Remixed
                     continue;
 
                 // Skip meshes that sit far from the booth's pivot.
-                if ((r.transform.position - bp).sqrMagnitude > LocalMeshMaxOffset * LocalMeshMaxOffset)
+                if ((r.transform.position - boothPosition).sqrMagnitude > LocalMeshMaxOffset * LocalMeshMaxOffset)
                     continue;
 
                 if (IsKioskBranch(r.transform))
@@ -161,27 +161,27 @@ namespace telvedex.Airport_Remixed
 
                 if (!hasBounds)
                 {
-                    local = r.bounds;
+                    boothBounds = r.bounds;
                     hasBounds = true;
                 }
                 else
                 {
                     // Bounds are world-space renderer bounds, so their union is axis-aligned in
                     // world space.
-                    local.Encapsulate(r.bounds);
+                    boothBounds.Encapsulate(r.bounds);
                 }
             }
 
             if (!hasBounds)
             {
                 // Fallback: a generous box around the booth transform.
-                local = new Bounds(bp + Vector3.up * 1.8f, new Vector3(4.5f, 4.0f, 4.5f));
-                return local.Contains(worldPoint);
+                boothBounds = new Bounds(boothPosition + Vector3.up * 1.8f, new Vector3(4.5f, 4.0f, 4.5f));
+                return boothBounds.Contains(worldPoint);
             }
 
             // Expand a little so edge seats still count as inside.
-            local.Expand(InsideExpansion);
-            return local.Contains(worldPoint);
+            boothBounds.Expand(InsideExpansion);
+            return boothBounds.Contains(worldPoint);
         }
 
         // True if this transform lives under a kiosk object.

@@ -48,37 +48,37 @@ internal static class AirportPickupLoad
 
     internal static void Reapply()
     {
-        int n = 0;
+        int reapplied = 0;
         for (int i = 0; i < Saved.Count; i++)
         {
-            var s = Saved[i];
+            var pickup = Saved[i];
             // The loader's lookup is tried before GameObject.Find, which returns only active
             // objects.
-            var go = AirportLayoutLoader.FindSceneObject(s.path);
+            var go = AirportLayoutLoader.FindSceneObject(pickup.path);
             if (go == null)
-                go = GameObject.Find(s.path);
+                go = GameObject.Find(pickup.path);
             if (go == null)
             {
-                AirportRemixedPlugin.Logger?.LogWarning("Pickup still missing after load: " + s.path);
+                AirportRemixedPlugin.Logger?.LogWarning("Pickup still missing after load: " + pickup.path);
                 continue;
             }
 
-            go.transform.localPosition = s.position;
-            go.transform.localEulerAngles = s.euler;
-            go.transform.localScale = s.scale;
+            go.transform.localPosition = pickup.position;
+            go.transform.localEulerAngles = pickup.euler;
+            go.transform.localScale = pickup.scale;
             // Flags the transform as changed so code polling hasChanged picks up the new pose.
             go.transform.hasChanged = true;
-            go.SetActive(s.active);
+            go.SetActive(pickup.active);
             // Held again after reapplying, because the pickup found now may be a different object
             // from the one given to Remember.
             HoldPhysics(go);
-            n++;
+            reapplied++;
         }
 
-        if (n > 0)
+        if (reapplied > 0)
         {
             AirportRemixedPlugin.Logger?.LogInfo(
-                "Reapplied " + n + " moved airport pickup(s).");
+                "Reapplied " + reapplied + " moved airport pickup(s).");
         }
     }
 
