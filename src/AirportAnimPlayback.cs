@@ -320,7 +320,7 @@ namespace telvedex.Airport_Remixed
             state.name = "State 1";
             state.title = fn.title;
             state.prompt = string.IsNullOrEmpty(fn.prompt) ? "Use" : fn.prompt;
-            state.steps = fn.steps != null ? fn.steps : new LayoutStep[0];
+            state.steps = fn.steps ?? new LayoutStep[0];
             // -1 means the state has no fixed next state, so it advances to the following one.
             state.next = -1;
             fn.states = new[] { state };

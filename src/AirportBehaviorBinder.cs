@@ -112,9 +112,9 @@ internal static class AirportBehaviorBinder
         // Only the first "functions" key counts; the next character after its opening bracket,
         // skipping spaces, tabs and line breaks, must be ]. For "functions": [ \n ] the result is
         // true; for "functions":[{...}] it is false.
-        int k = json.IndexOf("\"functions\"", StringComparison.Ordinal);
-        if (k < 0) return false;
-        int open = json.IndexOf('[', k);
+        int keyIndex = json.IndexOf("\"functions\"", StringComparison.Ordinal);
+        if (keyIndex < 0) return false;
+        int open = json.IndexOf('[', keyIndex);
         if (open < 0) return false;
         int j = open + 1;
         while (j < json.Length)
@@ -170,9 +170,7 @@ internal static class AirportBehaviorBinder
 
             var file = AirportLayoutFile.Parse(json);
             int nfn = file != null && file.functions != null ? file.functions.Length : 0;
-            int nBtn = 0;
-            int nPose = 0;
-            CountNested(file, out nBtn, out nPose);
+            CountNested(file, out int nBtn, out int nPose);
             AirportRemixedPlugin.Logger?.LogInfo(
                 "Parsed airport functions JSON: " + nfn + " function(s), " +
                 nBtn + " menu button(s), " + nPose + " pose(s), " +

@@ -17,7 +17,7 @@ namespace telvedex.Airport_Remixed
         private readonly List<Collider> _disabled = new List<Collider>();
 
         private GameObject _go;
-        private GameObject _hit;
+        private GameObject _hitbox;
         private MaterialPropertyBlock _mpb;
         private MeshRenderer[] _meshes;
 
@@ -44,10 +44,10 @@ namespace telvedex.Airport_Remixed
                 }
             }
 
-            _hit = BuildKioskHitbox(_go);
-            if (_hit != null) { AddHook(_hit); }
+            _hitbox = BuildKioskHitbox(_go);
+            if (_hitbox != null) { AddHook(_hitbox); }
             // Runs after the hitbox exists so that the hitbox is skipped and not hooked twice.
-            HookChildColliders(_go, _hit);
+            HookChildColliders(_go, _hitbox);
         }
 
         /// <summary>
@@ -70,8 +70,8 @@ namespace telvedex.Airport_Remixed
             }
             _disabled.Clear();
 
-            if (_hit != null) { UnityEngine.Object.Destroy(_hit); }
-            _hit = null;
+            if (_hitbox != null) { UnityEngine.Object.Destroy(_hitbox); }
+            _hitbox = null;
 
             // Colliders turned on during attach are not recorded, so the whole target is scanned
             // again and every disabled collider except the hitbox is enabled.
@@ -95,7 +95,7 @@ namespace telvedex.Airport_Remixed
         {
             // The hitbox is hidden while the animation menu is open so it cannot catch clicks
             // meant for the menu.
-            if (_hit != null) { _hit.SetActive(!AirportAnimMenu.IsOpen); }
+            if (_hitbox != null) { _hitbox.SetActive(!AirportAnimMenu.IsOpen); }
         }
 
         internal string Text()
@@ -145,14 +145,14 @@ namespace telvedex.Airport_Remixed
             if (!_hooks.Contains(hook)) { _hooks.Add(hook); }
         }
 
-        private void HookChildColliders(GameObject target, GameObject hit)
+        private void HookChildColliders(GameObject target, GameObject hitbox)
         {
             if (target == null) { return; }
             Collider[] cols = target.GetComponentsInChildren<Collider>(true);
             for (int i = 0; i < cols.Length; i++)
             {
                 if (cols[i] == null || cols[i].gameObject == null) { continue; }
-                if (hit != null && cols[i].gameObject == hit) { continue; }
+                if (hitbox != null && cols[i].gameObject == hitbox) { continue; }
                 if (cols[i].gameObject.name.StartsWith("AR_KioskPrompt", StringComparison.Ordinal)) { continue; }
                 AddHook(cols[i].gameObject);
             }
@@ -173,29 +173,29 @@ namespace telvedex.Airport_Remixed
             Vector3 size = new Vector3(2.2f, 2.6f, 1.6f);
             Vector3 rootCenter = Vector3.zero;
 
-            GameObject hit = new GameObject("AR_KioskPrompt");
-            hit.transform.SetParent(target.transform, false);
-            hit.transform.localRotation = Quaternion.identity;
-            hit.transform.localScale = Vector3.one;
-            hit.layer = layer;
+            GameObject hitbox = new GameObject("AR_KioskPrompt");
+            hitbox.transform.SetParent(target.transform, false);
+            hitbox.transform.localRotation = Quaternion.identity;
+            hitbox.transform.localScale = Vector3.one;
+            hitbox.layer = layer;
 
-            Bounds vb;
-            if (LayoutSkip.TryVisualBounds(target, out vb))
+            Bounds visualBounds;
+            if (LayoutSkip.TryVisualBounds(target, out visualBounds))
             {
                 // Bounds are in world space, so the size is divided by lossyScale to get local
                 // units. For example, a 4-unit-wide object at scale 2 gives a local width of 2.
                 // Near-zero scale axes keep the world size to avoid dividing by zero.
-                hit.transform.position = vb.center;
-                Vector3 ws = vb.size;
-                Vector3 ls = target.transform.lossyScale;
+                hitbox.transform.position = visualBounds.center;
+                Vector3 worldSize = visualBounds.size;
+                Vector3 lossyScale = target.transform.lossyScale;
                 size = new Vector3(
-                    Mathf.Abs(ls.x) < 0.0001f ? ws.x : ws.x / Mathf.Abs(ls.x),
-                    Mathf.Abs(ls.y) < 0.0001f ? ws.y : ws.y / Mathf.Abs(ls.y),
-                    Mathf.Abs(ls.z) < 0.0001f ? ws.z : ws.z / Mathf.Abs(ls.z));
+                    Mathf.Abs(lossyScale.x) < 0.0001f ? worldSize.x : worldSize.x / Mathf.Abs(lossyScale.x),
+                    Mathf.Abs(lossyScale.y) < 0.0001f ? worldSize.y : worldSize.y / Mathf.Abs(lossyScale.y),
+                    Mathf.Abs(lossyScale.z) < 0.0001f ? worldSize.z : worldSize.z / Mathf.Abs(lossyScale.z));
             }
             else
             {
-                hit.transform.localPosition = Vector3.zero;
+                hitbox.transform.localPosition = Vector3.zero;
                 // With no bounds, the hitbox sits one unit above the pivot at the default
                 // 2.2×2.6×1.6 size.
                 rootCenter = new Vector3(0f, 1f, 0f);
@@ -207,11 +207,11 @@ namespace telvedex.Airport_Remixed
             size.y = Mathf.Max(1.8f, size.y + 0.6f);
             size.z = Mathf.Max(1.4f, size.z + 0.6f);
 
-            BoxCollider box = hit.AddComponent<BoxCollider>();
+            BoxCollider box = hitbox.AddComponent<BoxCollider>();
             box.isTrigger = true;
             box.size = size;
             box.center = rootCenter;
-            return hit;
+            return hitbox;
         }
 
         // Only for its layer id.

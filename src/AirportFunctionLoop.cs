@@ -188,12 +188,12 @@ namespace telvedex.Airport_Remixed
         /// <summary>True exactly once per room change (enter or leave).</summary>
         internal static bool RoomChanged()
         {
-            bool now = false;
+            bool inRoom = false;
             // If reading the room state throws, the client is treated as not in a room.
-            try { now = PhotonNetwork.InRoom; }
+            try { inRoom = PhotonNetwork.InRoom; }
             catch { }
-            if (now == _inRoom) { return false; }
-            _inRoom = now;
+            if (inRoom == _inRoom) { return false; }
+            _inRoom = inRoom;
             return true;
         }
     }
