@@ -751,15 +751,15 @@ namespace telvedex.Airport_Remixed
                 // The segment index sent with the grab is this segment's sibling index minus two,
                 // floored at zero; a segment at sibling index 5 sends 3, and one at index 0 or 1
                 // sends 0.
-                int childCount = __instance.transform.GetSiblingIndex() - 2;
-                if (childCount < 0)
-                    childCount = 0;
+                int segmentIndex = __instance.transform.GetSiblingIndex() - 2;
+                if (segmentIndex < 0)
+                    segmentIndex = 0;
                 PhotonView view = rope.photonView != null ? rope.photonView : rope.GetComponent<PhotonView>();
                 // Without a view no grab RPC can be sent, so the interaction ends here with
                 // nothing grabbed.
                 if (view == null)
                     return false;
-                interactor.refs.ropeHandling.GrabRopeRpc(view, childCount);
+                interactor.refs.ropeHandling.GrabRopeRpc(view, segmentIndex);
             }
             catch (System.Exception ex)
             {

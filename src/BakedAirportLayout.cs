@@ -375,13 +375,13 @@ namespace telvedex.Airport_Remixed
         {
             // The baked path is tried first. If that fails, the search falls back to the first
             // object named AirportGateKiosk anywhere in the scene.
-            GameObject src = Find("Map/BL_Airport/Fences/Check In desk/AirportGateKiosk");
-            if (src == null)
+            GameObject kiosk = Find("Map/BL_Airport/Fences/Check In desk/AirportGateKiosk");
+            if (kiosk == null)
             {
-                src = FindByName("AirportGateKiosk");
+                kiosk = FindByName("AirportGateKiosk");
             }
 
-            if (src == null)
+            if (kiosk == null)
             {
                 return false;
             }
@@ -390,7 +390,7 @@ namespace telvedex.Airport_Remixed
             // resolve it even when it came from the name search.
             return KeepVanillaMove(
                 "edit-1c08ae40",
-                ScenePathOf(src),
+                ScenePathOf(kiosk),
                 "Airport Remixed/AR_Main",
                 "AirportGateKiosk",
                 new Vector3(-2.988703f, -12.510141f, 38.34356f),
@@ -411,23 +411,23 @@ namespace telvedex.Airport_Remixed
 
             // After the move the old path may no longer resolve, so the object is looked up again
             // under its new parent and name.
-            GameObject src = Find(path);
-            if (src == null)
+            GameObject moved = Find(path);
+            if (moved == null)
             {
-                src = Find(string.IsNullOrEmpty(parent) ? name : parent + "/" + name);
+                moved = Find(string.IsNullOrEmpty(parent) ? name : parent + "/" + name);
             }
 
-            if (src != null && !string.IsNullOrEmpty(name))
+            if (moved != null && !string.IsNullOrEmpty(name))
             {
                 // The rename runs after the move so the object ends up at exactly "parent/name".
-                src.name = name;
+                moved.name = name;
             }
 
-            AirportRemixedPiece srcPiece = src != null ? src.GetComponent<AirportRemixedPiece>() : null;
-            if (srcPiece != null)
+            AirportRemixedPiece movedPiece = moved != null ? moved.GetComponent<AirportRemixedPiece>() : null;
+            if (movedPiece != null)
             {
                 // The piece is marked as a kept original scene object, not a spawned copy.
-                srcPiece.keepVanilla = true;
+                movedPiece.keepVanilla = true;
             }
 
             return true;
@@ -506,7 +506,7 @@ namespace telvedex.Airport_Remixed
                 }
 
                 Transform child = go.transform;
-                string[] segs = name.Split(new char[] { '/' });
+                string[] segs = name.Split('/');
 
                 for (int s = 0; s < segs.Length && child != null; s++)
                 {

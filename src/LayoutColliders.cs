@@ -106,7 +106,7 @@ internal static class LayoutColliders
             return 0;
         }
 
-        var n = 0;
+        var changes = 0;
         // Counts each change made. A net's mesh collider keeps its convex shape, as a concave
         // mesh can't be a trigger.
         var cols = hoop.GetComponentsInChildren<Collider>(includeInactive: true);
@@ -118,26 +118,26 @@ internal static class LayoutColliders
                 continue;
             }
 
-            var mesh = col as MeshCollider;
-            if (mesh != null && mesh.convex && !IsNetName(col.transform))
+            var meshCollider = col as MeshCollider;
+            if (meshCollider != null && meshCollider.convex && !IsUnderNet(col.transform))
             {
-                mesh.convex = false;
-                n++;
+                meshCollider.convex = false;
+                changes++;
             }
 
             // Only box and mesh colliders below a "Net" ancestor, matched in any case, become
             // triggers; other collider types there stay solid.
-            if (IsNetName(col.transform) && (col is BoxCollider || mesh != null) && !col.isTrigger)
+            if (IsUnderNet(col.transform) && (col is BoxCollider || meshCollider != null) && !col.isTrigger)
             {
                 col.isTrigger = true;
-                n++;
+                changes++;
             }
         }
 
-        return n;
+        return changes;
     }
 
-    private static bool IsNetName(Transform t)
+    private static bool IsUnderNet(Transform t)
     {
         for (; t != null; t = t.parent)
         {
@@ -228,10 +228,10 @@ internal static class LayoutColliders
                 continue;
             }
 
-            var mesh = cols[i] as MeshCollider;
+            var meshCollider = cols[i] as MeshCollider;
             // A mesh collider without a mesh cannot block anything, so it is skipped and a new
             // collider gets added instead.
-            if (mesh != null && mesh.sharedMesh == null)
+            if (meshCollider != null && meshCollider.sharedMesh == null)
             {
                 continue;
             }
@@ -280,18 +280,18 @@ internal static class LayoutColliders
 
     private static bool TryAddBoxFromRenderer(GameObject root, Renderer renderer)
     {
-        var wb = renderer.bounds;
+        var worldBounds = renderer.bounds;
         var bc = root.AddComponent<BoxCollider>();
         // Renderer bounds are in world space, so the center is brought into the root's local
         // space.
-        bc.center = root.transform.InverseTransformPoint(wb.center);
+        bc.center = root.transform.InverseTransformPoint(worldBounds.center);
         var scale = root.transform.lossyScale;
         // Size is divided by lossy scale to get a local size; for example a world size of 4 on a
         // root scaled 2 gives 2.
         bc.size = new Vector3(
-            SafeDivide(wb.size.x, scale.x),
-            SafeDivide(wb.size.y, scale.y),
-            SafeDivide(wb.size.z, scale.z));
+            SafeDivide(worldBounds.size.x, scale.x),
+            SafeDivide(worldBounds.size.y, scale.y),
+            SafeDivide(worldBounds.size.z, scale.z));
         bc.isTrigger = false;
         return true;
     }

@@ -47,8 +47,7 @@ namespace telvedex.Airport_Remixed
                     if (r == null) continue;
                     // Each renderer gets its own copy, so later tint, texture and UV changes on
                     // one piece do not leak onto other pieces or onto the shared source material.
-                    UnityEngine.Material copy = CopyMaterial(source);
-                    r.sharedMaterial = copy;
+                    r.sharedMaterial = CopyMaterial(source);
                 }
             }
             catch (System.Exception ex)
@@ -513,10 +512,10 @@ namespace telvedex.Airport_Remixed
                 {
                     if (tex == null || string.IsNullOrEmpty(tex.name))
                         continue;
-                    string n = tex.name.Replace(" (Instance)", string.Empty).Trim();
-                    if (string.Equals(n, trimmed, System.StringComparison.OrdinalIgnoreCase))
+                    string cleanName = tex.name.Replace(" (Instance)", string.Empty).Trim();
+                    if (string.Equals(cleanName, trimmed, System.StringComparison.OrdinalIgnoreCase))
                         return tex;
-                    if (partial == null && n.IndexOf(trimmed, System.StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (partial == null && cleanName.IndexOf(trimmed, System.StringComparison.OrdinalIgnoreCase) >= 0)
                         partial = tex;
                 }
 
@@ -530,10 +529,10 @@ namespace telvedex.Airport_Remixed
                     {
                         var tex = ReadAlbedo(mats[m]);
                         if (tex == null || string.IsNullOrEmpty(tex.name)) continue;
-                        string n = tex.name.Replace(" (Instance)", string.Empty).Trim();
-                        if (string.Equals(n, trimmed, System.StringComparison.OrdinalIgnoreCase))
+                        string cleanName = tex.name.Replace(" (Instance)", string.Empty).Trim();
+                        if (string.Equals(cleanName, trimmed, System.StringComparison.OrdinalIgnoreCase))
                             return tex;
-                        if (partial == null && n.IndexOf(trimmed, System.StringComparison.OrdinalIgnoreCase) >= 0)
+                        if (partial == null && cleanName.IndexOf(trimmed, System.StringComparison.OrdinalIgnoreCase) >= 0)
                             partial = tex;
                     }
                 }
