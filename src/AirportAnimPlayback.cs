@@ -1,11 +1,5 @@
 using System;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using ExitGames.Client.Photon;
-using Photon.Pun;
 using UnityEngine;
-using Zorro.Core;
 
 namespace telvedex.Airport_Remixed
 {

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CoreScene = UnityEngine.SceneManagement.SceneManager;
-using Photon.Pun;
 using UnityEngine;
 
 namespace telvedex.Airport_Remixed

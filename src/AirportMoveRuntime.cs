@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
