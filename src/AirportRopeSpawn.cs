@@ -92,7 +92,7 @@ namespace telvedex.Airport_Remixed
                 rot = parentGo.transform.rotation * rot;
             }
 
-            GameObject go = InstantiateNamed(prefab, worldPos, rot);
+            GameObject go = InstantiateOrNull(prefab, worldPos, rot);
             if (go == null)
             {
                 AirportRemixedPlugin.Logger?.LogWarning($"Fire rope instantiate failed for {id ?? name}.");
@@ -266,7 +266,7 @@ namespace telvedex.Airport_Remixed
             if (prefab == null)
                 return;
             Transform hang = raw.anchor != null && raw.anchor.anchorPoint != null ? raw.anchor.anchorPoint : go.transform;
-            GameObject ropeGo = InstantiateNamed(prefab, hang.position, hang.rotation);
+            GameObject ropeGo = InstantiateOrNull(prefab, hang.position, hang.rotation);
             if (ropeGo == null)
                 return;
             ropeGo.transform.SetParent(go.transform, true);
@@ -300,7 +300,7 @@ namespace telvedex.Airport_Remixed
                 return;
             }
             Transform hang = anchor.anchorPoint != null ? anchor.anchorPoint : go.transform;
-            GameObject ropeGo = InstantiateNamed(ropePrefab, hang.position, hang.rotation);
+            GameObject ropeGo = InstantiateOrNull(ropePrefab, hang.position, hang.rotation);
             if (ropeGo == null)
                 return;
             ropeGo.transform.SetParent(go.transform, true);
@@ -425,7 +425,7 @@ namespace telvedex.Airport_Remixed
             p.op = "rope";
         }
 
-        private static GameObject InstantiateNamed(GameObject prefab, Vector3 pos, Quaternion rot)
+        private static GameObject InstantiateOrNull(GameObject prefab, Vector3 pos, Quaternion rot)
         {
             if (prefab == null)
                 return null;
